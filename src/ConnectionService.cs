@@ -565,6 +565,25 @@ namespace RALROVO.ValvaFen.CmdTool
         }
 
         /// <summary>
+        /// Uploads given data to PLC.
+        /// </summary>
+        /// <param name="connectionInfo">Connection information.</param>
+        /// <param name="data">Data to upload to PLC.</param>
+        /// <param name="dataIdentification">Shark data identification, e.g. SHARK_DATA_IDENT_STATIC_CONTENT_ZIP_FILE etc.</param>
+        /// <param name="acceptImage">Whether to accept new image after upload or not.</param>
+        /// <param name="startPlcApplicationParameters">Not used: the data are sent through Client_WriteStream, which starts the application normally.</param>
+        /// <param name="cancellationToken">Cancellation token to interrupt operation at any moment.</param>
+        /// <param name="updateProgress">Progress counter function.</param>
+        /// <returns>True if success.</returns>
+        public static bool Client_WriteFile(ConnectionInfo connectionInfo, byte[] data, string dataIdentification, bool acceptImage, StartPlcApplicationParameters startPlcApplicationParameters, CancellationToken cancellationToken, Action<int> updateProgress)
+        {
+            using (MemoryStream stream = new MemoryStream(data))
+            {
+                return Client_WriteStream(connectionInfo, stream, dataIdentification, acceptImage, cancellationToken, updateProgress);
+            }
+        }
+
+        /// <summary>
         /// Downloads data specified by it's identification from PLC.
         /// </summary>
         /// <param name="connectionInfo">Connection information.</param>

@@ -97,9 +97,9 @@ namespace RALROVO.ValvaFen.CmdTool
         /// Each field is null or blank when PlcBasicInfo is null, so a device without info still
         /// yields an entry.
         /// </summary>
-        private static DetectedDevice DetectedDeviceToJson(Drivers.SscpParser.DetectedDevice detectedDevice)
+        private static Json.DetectedDevice DetectedDeviceToJson(DetectedDevice detectedDevice)
         {
-            DetectedDevice jsonResult = new DetectedDevice();
+            Json.DetectedDevice jsonResult = new Json.DetectedDevice();
             jsonResult.IpAddress = SH.Format("{0}:{1}",
                             ((((detectedDevice.PlcBasicInfo?.EndPoint as Drivers.SscpParser.PlcIPEndpoint)?.IPEndPoint as System.Net.IPEndPoint)?.Address)),
                             (((detectedDevice.PlcBasicInfo?.EndPoint as Drivers.SscpParser.PlcIPEndpoint)?.IPEndPoint as System.Net.IPEndPoint)?.Port));

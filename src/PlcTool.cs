@@ -1,10 +1,6 @@
 using RALROVO.Core.Gettext;
-using RALROVO.Core.Persistence;
-using RALROVO.Core.Text;
 using RALROVO.Drivers.SscpClient;
 using RALROVO.Drivers.SscpParser;
-using RALROVO.NetCore.RcWare.SCADA.Serializers;
-using RALROVO.ValvaFen.Tags;
 using System;
 using System.Collections.Generic;
 using System.CommandLine;

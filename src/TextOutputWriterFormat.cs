@@ -163,7 +163,7 @@ namespace RALROVO.ValvaFen.CmdTool
         /// Column widths of the header and the rows differ, for example the address row pads to 22
         /// while its header pads to 17.
         /// </summary>
-        private static void PrintDetectedDevices(System.Collections.Generic.IEnumerable<Drivers.SscpParser.DetectedDevice> detectedDevices)
+        private static void PrintDetectedDevices(System.Collections.Generic.IEnumerable<DetectedDevice> detectedDevices)
         {
             Console.Write("Id Address".PadRight(17));
             Console.Write("Slave Addr.".PadRight(12));
@@ -179,7 +179,7 @@ namespace RALROVO.ValvaFen.CmdTool
                                                                    orderby detectedDevice.PlcBasicInfo?.SerialNumber.ToString("X16")
                                                                    select detectedDevice).ToArray() : null;
             // A null list is replaced by an empty array, so only the header is printed.
-            foreach (var detectedDevice in sortedDetectedDevices ?? new Drivers.SscpParser.DetectedDevice[0])
+            foreach (var detectedDevice in sortedDetectedDevices ?? new DetectedDevice[0])
             {
                 Console.Write(SH.Format("{0}:{1}",
                     ((((detectedDevice.PlcBasicInfo?.EndPoint as PlcIPEndpoint)?.IPEndPoint as System.Net.IPEndPoint)?.Address)),
