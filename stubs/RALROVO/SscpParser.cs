@@ -35,7 +35,7 @@ namespace RALROVO.Drivers.SscpParser
     public enum LicenseStatus
     {
         LicenseOk,
-        NoValidLicense
+        NoLicense
     }
 
     public enum PlatformId
