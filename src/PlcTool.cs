@@ -113,9 +113,9 @@ namespace RALROVO.ValvaFen.CmdTool
             {
                 await Task.Delay(500).ConfigureAwait(false);
 
-                // Console.KeyAvailable throws when input is redirected, and that would end the
-                // loop with an exception.
-                if (Console.KeyAvailable)
+                // Console.KeyAvailable throws when input is redirected, so keys are read only from
+                // a console.
+                if (!Console.IsInputRedirected && Console.KeyAvailable)
                 {
                     ConsoleKeyInfo keyInfo = Console.ReadKey(true);
 
@@ -177,9 +177,9 @@ namespace RALROVO.ValvaFen.CmdTool
                         {
                             WBXmlDocument? xmlDocument = ConnectionService.Client_GetBasicInfo(connectionInfo, cancellationTokenSource.Token, ConsoleHelpers.PrintNothing);
 
-                            // Save runs before the null check, so a null document throws here and
-                            // the exception handler reports it instead of SetResult.
-                            xmlDocument!.Save(configurationFilePath.ToString());
+                            // Only a downloaded document is saved; a failed download is reported by
+                            // SetResult.
+                            xmlDocument?.Save(configurationFilePath.ToString());
 
                             activityMessageContext.SetResult(xmlDocument is not null, "OK", "FAILED");
 
@@ -1152,9 +1152,9 @@ namespace RALROVO.ValvaFen.CmdTool
 
         internal static IEnumerable<(string localFilePath, string remoteFilePath)> GetFilesToUpload(DirectoryInfo webPanelDirectory)
         {
-            // Dot-file filtering compares FileInfo.Name, which never contains a path separator, so
-            // these prefixes never match and hidden files are uploaded too.
-            FileInfo[] filesToSend = webPanelDirectory.EnumerateFiles("*", SearchOption.AllDirectories).Where(fileInfo => !fileInfo.Name.StartsWith("\\.") && !fileInfo.Name.StartsWith("/.")).ToArray();
+            // Hidden files are left out: those whose name, or the name of a folder between the web
+            // panel directory and them, begins with a dot.
+            FileInfo[] filesToSend = webPanelDirectory.EnumerateFiles("*", SearchOption.AllDirectories).Where(fileInfo => !Path.GetRelativePath(webPanelDirectory.FullName, fileInfo.FullName).Split(Path.DirectorySeparatorChar).Any(name => name.StartsWith("."))).ToArray();
 
             foreach (FileInfo fileInfo in filesToSend)
             {
@@ -1298,6 +1298,7 @@ namespace RALROVO.ValvaFen.CmdTool
 
                                 // Prepare progress value
                                 int progress = Math.Min(100, (int) ((100 * (DateTime.UtcNow.Ticks - timeoutStart.Ticks)) / (timeoutStop.Ticks - timeoutStart.Ticks)));
+                                activityMessageContext.SetProgress(progress);
 
                                 finalResult = (DateTime.UtcNow < timeoutStop) && !cancellationTokenSource.IsCancellationRequested;
                             }
