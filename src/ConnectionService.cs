@@ -298,11 +298,11 @@ namespace RALROVO.ValvaFen.CmdTool
                 // Elapsed time as a percentage of the timeout, capped at 100; for example, 12 s
                 // into a 30 s wait gives 40%.
                 updateProgress(Math.Min(100, (int)(100L * (DateTime.UtcNow.Ticks - startedTime.Ticks) / (finishTime.Ticks - startedTime.Ticks))));
-            } while ((connectionInfo.PlcStatistics.EvalState != requiredState) && (DateTime.UtcNow < finishTime) && !cancellationToken.IsCancellationRequested); // wait some time to apply it
+            } while ((connectionInfo.PlcStatistics?.EvalState != requiredState) && (DateTime.UtcNow < finishTime) && !cancellationToken.IsCancellationRequested); // wait some time to apply it
 
             // With a null requiredState, the loop only ends when EvalState is null or when the
             // wait times out or is cancelled.
-            return connectionInfo.PlcStatistics.EvalState == requiredState;
+            return connectionInfo.PlcStatistics?.EvalState == requiredState;
         }
 
         /// <summary>

@@ -400,7 +400,7 @@ namespace RALROVO.ValvaFen.CmdTool
 
                 // Discovery runs only without a proxy, and only when Host holds a wildcard or a
                 // serial number is given. Otherwise Host is used as given and no scan is made, so
-                // PlcBasicInfo stays null.
+                // PlcBasicInfo is read only by the TCP login.
                 if (string.IsNullOrWhiteSpace(loginParameters.ProxyId) && ((!string.IsNullOrWhiteSpace(loginParameters.Host) && (loginParameters.Host.Contains('*') || loginParameters.Host.Contains('?'))) || !string.IsNullOrWhiteSpace(loginParameters.SerialNumber)))
                 {
                     IEnumerable<DetectedDevice?>? detectedDevices = ConnectionService.DetectDevices("", "", loginParameters.InterfaceIpAddresses, cancellationTokenSource.Token, ConsoleHelpers.PrintNothing);
@@ -493,7 +493,7 @@ namespace RALROVO.ValvaFen.CmdTool
                 // was used. Only the discovery-only path reports FOUND or NOT FOUND instead.
                 if (loginResult || (loginNotRequired == false) || !string.IsNullOrWhiteSpace(loginParameters.ProxyId))
                 {
-                    outputWriter.WriteActivityResultMessage(SH.Format("Login to {0}:{1} ({2}/{3})", connectionInfo.Host, connectionInfo.Port, connectionInfo.Username, connectionInfo.Password), loginResult, "OK", "FAILED");
+                    outputWriter.WriteActivityResultMessage(SH.Format("Login to {0}:{1} ({2})", connectionInfo.Host, connectionInfo.Port, connectionInfo.Username), loginResult, "OK", "FAILED");
                 }
                 else
                 {
@@ -514,7 +514,7 @@ namespace RALROVO.ValvaFen.CmdTool
 
             // Any platform other than the two ScadaController ids rejects the connection with a
             // NotSupportedException message and returns null. This includes a missing
-            // PlcBasicInfo, which is the case whenever Host was given literally.
+            // PlcBasicInfo, which is the case when neither the scan nor the login read it.
             if ((connectionInfo?.PlcBasicInfo?.PlatformId != PlatformId.ScadaController) && (connectionInfo?.PlcBasicInfo?.PlatformId != PlatformId.ScadaController2))
             {
                 outputWriter.WriteException(new NotSupportedException(SH.Format("Unsupported platform {0}", connectionInfo?.PlcBasicInfo?.PlatformId)));
@@ -1101,7 +1101,7 @@ namespace RALROVO.ValvaFen.CmdTool
                         {
                             using (ActivityMessageContext activityMessageContext = outputWriter.WriteActivityMessage(SH.Format("Uploading Web file '{0}' on the Controller", Path.GetFileName(fileToUpload.localFilePath))))
                             {
-                                using (FileStream fs = File.Open(fileToUpload.localFilePath, FileMode.Open))
+                                using (FileStream fs = File.Open(fileToUpload.localFilePath, FileMode.Open, FileAccess.Read))
                                 {
                                     // The file is copied fully into memory before sending. The int
                                     // cast limits the capacity to files under 2 GB.
@@ -1297,7 +1297,7 @@ namespace RALROVO.ValvaFen.CmdTool
                                 Thread.Sleep(1000);
 
                                 // Prepare progress value
-                                int progress = Math.Min(100, (int) ((100 * (DateTime.UtcNow.Ticks - timeoutStart.Ticks)) / (timeoutStop.Ticks - timeoutStart.Ticks)));
+                                int progress = Math.Min(100, (int) ((100 * (DateTime.UtcNow.Ticks - timeoutStart.Ticks)) / Math.Max(1, timeoutStop.Ticks - timeoutStart.Ticks)));
                                 activityMessageContext.SetProgress(progress);
 
                                 finalResult = (DateTime.UtcNow < timeoutStop) && !cancellationTokenSource.IsCancellationRequested;

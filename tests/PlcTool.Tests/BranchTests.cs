@@ -22,7 +22,8 @@ namespace PlcTool.Tests
 
             var result = Run(new[] { "reboot", "-h", controller.Address, "-u", "admin", "-p", "wrong" });
             Assert.NotEqual(0, result.ExitCode);
-            Assert.Contains($"Login to {controller.Address}:12346 (admin/wrong) FAILED", result.Output);
+            Assert.Contains($"Login to {controller.Address}:12346 (admin) FAILED", result.Output);
+            Assert.DoesNotContain("wrong", result.Output);
 
             result = Run(new[] { "reboot", "-h", controller.Address, "-u", "admin" });
             Assert.NotEqual(0, result.ExitCode);
@@ -59,15 +60,15 @@ namespace PlcTool.Tests
 
             var result = Run(new[] { "reboot", "-ssl" }, Login(controller));
             Assert.Equal(0, result.ExitCode);
-            Assert.Contains($"Login to {controller.Address}:12347 (admin/admin) OK", result.Output);
+            Assert.Contains($"Login to {controller.Address}:12347 (admin) OK", result.Output);
 
             result = Run(new[] { "reboot", "-pid", "proxy-1" }, Login(controller));
             Assert.Equal(0, result.ExitCode);
-            Assert.Contains($"Login to {controller.Address}:12348 (admin/admin) OK", result.Output);
+            Assert.Contains($"Login to {controller.Address}:12348 (admin) OK", result.Output);
 
             result = Run(new[] { "reboot", "-pid", "proxy-2", "-ssl" }, Login(controller));
             Assert.NotEqual(0, result.ExitCode);
-            Assert.Contains($"Login to {controller.Address}:12349 (admin/admin) FAILED", result.Output);
+            Assert.Contains($"Login to {controller.Address}:12349 (admin) FAILED", result.Output);
         }
 
         [Fact]

@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Threading;
+using RALROVO.Drivers.SscpParser;
+using RALROVO.ValvaFen.CmdTool;
 using StandIn;
 using Xunit;
 using static PlcTool.Tests.Harness;
@@ -176,6 +179,14 @@ namespace PlcTool.Tests
             result = Run(new[] { "wait", "-t", "2" }, Login(controller));
             Assert.Equal(0, result.ExitCode);
             Assert.True(stopwatch.Elapsed >= TimeSpan.FromSeconds(2));
+            Assert.Equal(0, Run(new[] { "wait" }, Login(controller)).ExitCode);
+
+            // A statistics read that fails before any succeeded, as while the controller reboots,
+            // is a state not reached.
+            ConnectionInfo connectionInfo = new ConnectionInfo { Host = controller.Address, Port = ControllerStandIn.TcpPort, Username = controller.Username, Password = controller.Password, SscpAddress = controller.SscpAddress };
+            Assert.True(ConnectionService.Login(connectionInfo, CancellationToken.None, progress => { }));
+            controller.Dispose();
+            Assert.False(ConnectionService.Client_WaitForState(connectionInfo, EvaluatorState.RunningNormalTasks, TimeSpan.FromSeconds(1), CancellationToken.None, progress => { }));
         }
     }
 }
