@@ -83,17 +83,22 @@ namespace RALROVO.ValvaFen.CmdTool
                 SharkUdpClient client = new SharkUdpClient(1500, TimeSpan.FromMilliseconds(1000), TimeSpan.FromMilliseconds(1000));
                 client.Connect(udpConnectionParameters);
 
-                // A UDP broadcast can miss replies, so each interface is scanned three times.
-                for (int retryIndex = 0; retryIndex < RETRIES; ++retryIndex)
+                try
                 {
-                    // Finer progress across all retries; for example, interface 1 of 2 on retry 2
-                    // gives 100*(1*3+2)/(3*2) = 83%.
-                    progressIndication((int)(100d * (index * RETRIES + retryIndex) / (RETRIES * localIps.Length)));
-                    cancelationToken.ThrowIfCancellationRequested();
-                    availableDevicesLastScan = client.GetDevices(userName, password, availableDevicesLastScan, cancelationToken);
+                    // A UDP broadcast can miss replies, so each interface is scanned three times.
+                    for (int retryIndex = 0; retryIndex < RETRIES; ++retryIndex)
+                    {
+                        // Finer progress across all retries; for example, interface 1 of 2 on retry 2
+                        // gives 100*(1*3+2)/(3*2) = 83%.
+                        progressIndication((int)(100d * (index * RETRIES + retryIndex) / (RETRIES * localIps.Length)));
+                        cancelationToken.ThrowIfCancellationRequested();
+                        availableDevicesLastScan = client.GetDevices(userName, password, availableDevicesLastScan, cancelationToken);
+                    }
                 }
-
-                client.Disconnect();
+                finally
+                {
+                    client.Disconnect();
+                }
 
                 if ((availableDevicesLastScan != null) && (availableDevicesLastScan.Count > 0))
                 {
@@ -169,12 +174,12 @@ namespace RALROVO.ValvaFen.CmdTool
                 // Connected
                 updateProgress(40);
 
-                // Each stage runs only if the previous one succeeded; returning early on
-                // cancellation leaves Client unset.
+                // Each stage runs only if the previous one succeeded; a cancellation from here on
+                // is handled as an exception, so the connected client is released.
                 if (result == true)
                 {
                     // Skip operation if it is already canceled
-                    if (cancellationToken.IsCancellationRequested) return false;
+                    cancellationToken.ThrowIfCancellationRequested();
 
                     // Change connection timeouts to cloud-standard values
                     client.ChangeTimeouts(TimeSpan.FromSeconds(50), TimeSpan.FromSeconds(50));
@@ -189,7 +194,7 @@ namespace RALROVO.ValvaFen.CmdTool
                 if (result == true)
                 {
                     // Skip operation if it is already canceled
-                    if (cancellationToken.IsCancellationRequested) return false;
+                    cancellationToken.ThrowIfCancellationRequested();
 
                     // Get basic plc info
                     var info = client.GetBasicInfoSimple(connectionInfo.SscpAddress, -1, connectionInfo.Username, connectionInfo.Password);
@@ -664,7 +669,7 @@ namespace RALROVO.ValvaFen.CmdTool
             catch (Exception)
             {
                 // Typically exception is thrown due to TCP connection closed by PLC after restart.
-                return true;
+                result = true;
             }
 
             // Progress events dismissed
@@ -864,8 +869,10 @@ namespace RALROVO.ValvaFen.CmdTool
 
                 result = connectionInfo.Client.ClearDirectory(connectionInfo.SscpAddress, knownDirectoryId);
 
-                // Skipped if ClearDirectory throws, which leaves the 30-second value in place.
+                // Skipped if ClearDirectory throws, which leaves the 30-second values in place.
+                // The request timeouts go back to the cloud-standard values that Login sets.
                 connectionInfo.Client.TimeoutForSystemCommandExecution = prevTimeout;
+                connectionInfo.Client.ChangeTimeouts(TimeSpan.FromSeconds(50), TimeSpan.FromSeconds(50));
             }
             catch (Exception e)
             {
