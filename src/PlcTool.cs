@@ -400,7 +400,7 @@ namespace RALROVO.ValvaFen.CmdTool
 
                 // Discovery runs only without a proxy, and only when Host holds a wildcard or a
                 // serial number is given. Otherwise Host is used as given and no scan is made, so
-                // PlcBasicInfo is read only by the TCP login.
+                // PlcBasicInfo stays null.
                 if (string.IsNullOrWhiteSpace(loginParameters.ProxyId) && ((!string.IsNullOrWhiteSpace(loginParameters.Host) && (loginParameters.Host.Contains('*') || loginParameters.Host.Contains('?'))) || !string.IsNullOrWhiteSpace(loginParameters.SerialNumber)))
                 {
                     IEnumerable<DetectedDevice?>? detectedDevices = ConnectionService.DetectDevices("", "", loginParameters.InterfaceIpAddresses, cancellationTokenSource.Token, ConsoleHelpers.PrintNothing);
@@ -514,7 +514,7 @@ namespace RALROVO.ValvaFen.CmdTool
 
             // Any platform other than the two ScadaController ids rejects the connection with a
             // NotSupportedException message and returns null. This includes a missing
-            // PlcBasicInfo, which is the case when neither the scan nor the login read it.
+            // PlcBasicInfo, which is the case whenever Host was given literally.
             if ((connectionInfo?.PlcBasicInfo?.PlatformId != PlatformId.ScadaController) && (connectionInfo?.PlcBasicInfo?.PlatformId != PlatformId.ScadaController2))
             {
                 outputWriter.WriteException(new NotSupportedException(SH.Format("Unsupported platform {0}", connectionInfo?.PlcBasicInfo?.PlatformId)));
