@@ -47,14 +47,14 @@ namespace RALROVO.ValvaFen.CmdTool
         /// <param name="userName">Device username.</param>
         /// <param name="password">Device password.</param>
         /// <param name="interfaceIpAddresses">IP addresses of which subnets detection should be run on. Use it to cover non-obvious networks.</param>
-        /// <param name="cancelationToken">Cancellation token to stop detection in the middle.</param>
+        /// <param name="cancellationToken">Cancellation token to stop detection in the middle.</param>
         /// <param name="progressIndication">Progress for UI: 0-100%.</param>
         /// <returns>Detected devices.</returns>
         public static IEnumerable<DetectedDevice> DetectDevices(
             string userName,
             string password,
             IEnumerable<IPAddress> interfaceIpAddresses,
-            CancellationToken cancelationToken,
+            CancellationToken cancellationToken,
             Action<int> progressIndication)
         {
             // An empty or null list of interface addresses falls back to every IPv4 address on
@@ -75,7 +75,7 @@ namespace RALROVO.ValvaFen.CmdTool
             {
                 // Progress is reported per interface; for example, interface 1 of 4 reports 25%.
                 progressIndication(100 * index / localIps.Length);
-                cancelationToken.ThrowIfCancellationRequested();
+                cancellationToken.ThrowIfCancellationRequested();
 
                 // Each scan binds to one local interface address, so the device records the
                 // parameters of the interface that found it.
@@ -91,8 +91,8 @@ namespace RALROVO.ValvaFen.CmdTool
                         // Finer progress across all retries; for example, interface 1 of 2 on retry 2
                         // gives 100*(1*3+2)/(3*2) = 83%.
                         progressIndication((int)(100d * (index * RETRIES + retryIndex) / (RETRIES * localIps.Length)));
-                        cancelationToken.ThrowIfCancellationRequested();
-                        availableDevicesLastScan = client.GetDevices(userName, password, availableDevicesLastScan, cancelationToken);
+                        cancellationToken.ThrowIfCancellationRequested();
+                        availableDevicesLastScan = client.GetDevices(userName, password, availableDevicesLastScan, cancellationToken);
                     }
                 }
                 finally
@@ -102,7 +102,7 @@ namespace RALROVO.ValvaFen.CmdTool
 
                 if ((availableDevicesLastScan != null) && (availableDevicesLastScan.Count > 0))
                 {
-                    cancelationToken.ThrowIfCancellationRequested();
+                    cancellationToken.ThrowIfCancellationRequested();
 
                     foreach (var device in availableDevicesLastScan)
                     {
@@ -123,7 +123,7 @@ namespace RALROVO.ValvaFen.CmdTool
 
             progressIndication(100);
             // Cancellation is still reported here even after progress has reached 100%.
-            cancelationToken.ThrowIfCancellationRequested();
+            cancellationToken.ThrowIfCancellationRequested();
 
             return retVal;
         }

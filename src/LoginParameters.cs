@@ -42,7 +42,7 @@ namespace RALROVO.ValvaFen.CmdTool
         private readonly Option<string> m_PasswordOption;
         private readonly Option<string> m_ProxyIdOption;
         private readonly Option<bool> m_SecureConnectionOption;
-        private readonly Option<int> m_Timeout;
+        private readonly Option<int> m_TimeoutOption;
         private readonly Option<System.Collections.Generic.IEnumerable<IPAddress>> m_InterfaceIpAddressesOption;
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace RALROVO.ValvaFen.CmdTool
             m_PasswordOption = passwordOption;
             m_ProxyIdOption = proxyIdOption;
             m_SecureConnectionOption = secureConnectionOption;
-            m_Timeout = timeoutOption;
+            m_TimeoutOption = timeoutOption;
             m_InterfaceIpAddressesOption = interfaceIpAddressesOption;
         }
 
@@ -89,7 +89,7 @@ namespace RALROVO.ValvaFen.CmdTool
                 Password = bindingContext.ParseResult.GetValueForOption(m_PasswordOption),
                 ProxyId = bindingContext.ParseResult.GetValueForOption(m_ProxyIdOption),
                 SecureConnection = bindingContext.ParseResult.GetValueForOption(m_SecureConnectionOption),
-                Timeout = bindingContext.ParseResult.GetValueForOption(m_Timeout),
+                Timeout = bindingContext.ParseResult.GetValueForOption(m_TimeoutOption),
                 InterfaceIpAddresses = bindingContext.ParseResult.GetValueForOption(m_InterfaceIpAddressesOption)
             };
     }

@@ -32,7 +32,7 @@ namespace RALROVO.ValvaFen.CmdTool
         public const string CMD_NAME_UPLOAD_IMAGE = "upload-image";
         public const string CMD_NAME_UPLOAD_RUNTIME = "upload-rt";
         public const string CMD_NAME_UPLOAD_WEB = "upload-web";
-        public const string CMD_NAME_UPLOAD_WAIT = "wait";
+        public const string CMD_NAME_WAIT = "wait";
 
         #endregion
 
@@ -1170,7 +1170,7 @@ namespace RALROVO.ValvaFen.CmdTool
 
         static void RegisterWaitCommand(RootCommand rootCommand)
         {
-            Command command = new Command(CMD_NAME_UPLOAD_WAIT, "Wait for Controller state.");
+            Command command = new Command(CMD_NAME_WAIT, "Wait for Controller state.");
 
             Option<EvaluatorState?> requiredStateOption = new Option<EvaluatorState?>(new string[] { "--required-state", "-rs" }, () => default, "Required Controller Evaluator State");
             Option<string?> requiredIpAddressOption = new Option<string?>(new string[] { "--required-ip-address", "-ra" }, () => null, "Wait for 'new' ip address (i.e.: 192.168.1.2, *.2) on Controller");
@@ -1193,7 +1193,7 @@ namespace RALROVO.ValvaFen.CmdTool
 
         static async Task<int> Wait(LoginParameters loginParameters, EvaluatorState? requiredState, string? requiredIpAddress, bool licenseOk, string? rtVersion, string? name, OutputParameters outputParameters)
         {
-            OutputWriter outputWriter = OutputWriter.Create(CMD_NAME_PLC_TOOL, CMD_NAME_UPLOAD_WAIT, outputParameters);
+            OutputWriter outputWriter = OutputWriter.Create(CMD_NAME_PLC_TOOL, CMD_NAME_WAIT, outputParameters);
 
             outputWriter.WriteTitle(true);
 
@@ -1212,14 +1212,14 @@ namespace RALROVO.ValvaFen.CmdTool
                     // results are OR-ed rather than AND-ed.
                     if ((requiredState.HasValue || !string.IsNullOrWhiteSpace(requiredIpAddress) || licenseOk || !string.IsNullOrWhiteSpace(rtVersion) || !string.IsNullOrWhiteSpace(name)))
                     {
-                        bool waitoForStateResult = false;
-                        bool waitforIpAddressResult = false;
+                        bool waitForStateResult = false;
+                        bool waitForIpAddressResult = false;
                         bool licenseOkState = false;
                         bool rtVersionState = false;
                         bool nameState = false;
 
                         bool opResult = false;
-                        bool finalResult = false;
+                        bool keepWaiting = false;
 
                         do
                         {
@@ -1241,8 +1241,8 @@ namespace RALROVO.ValvaFen.CmdTool
                                 {
                                     using (ActivityMessageContext activityMessageContext = outputWriter.WriteActivityMessage("Waiting for Controller State"))
                                     {
-                                        waitoForStateResult = ConnectionService.Client_WaitForState(connectionInfo, requiredState, TimeSpan.FromSeconds(5), cancellationTokenSource.Token, ConsoleHelpers.PrintNothing);
-                                        activityMessageContext.SetResult(waitoForStateResult, "OK", "FAILED");
+                                        waitForStateResult = ConnectionService.Client_WaitForState(connectionInfo, requiredState, TimeSpan.FromSeconds(5), cancellationTokenSource.Token, ConsoleHelpers.PrintNothing);
+                                        activityMessageContext.SetResult(waitForStateResult, "OK", "FAILED");
                                     }
                                 }
 
@@ -1250,8 +1250,8 @@ namespace RALROVO.ValvaFen.CmdTool
                                 {
                                     // The IP condition is a wildcard match against the connected
                                     // host, for example "*.2" matches 192.168.1.2.
-                                    waitforIpAddressResult = FileSystemName.MatchesSimpleExpression(requiredIpAddress, connectionInfo.Host, true);
-                                    outputWriter.WriteActivityResultMessage(SH.Format("Waiting for Ip Address '{0}' on Controller", requiredIpAddress), waitforIpAddressResult, "OK", "FAILED");
+                                    waitForIpAddressResult = FileSystemName.MatchesSimpleExpression(requiredIpAddress, connectionInfo.Host, true);
+                                    outputWriter.WriteActivityResultMessage(SH.Format("Waiting for Ip Address '{0}' on Controller", requiredIpAddress), waitForIpAddressResult, "OK", "FAILED");
                                 }
 
                                 if (licenseOk)
@@ -1273,13 +1273,13 @@ namespace RALROVO.ValvaFen.CmdTool
                                 }
                             }
 
-                            opResult = waitoForStateResult || waitforIpAddressResult || licenseOkState || rtVersionState || nameState;
+                            opResult = waitForStateResult || waitForIpAddressResult || licenseOkState || rtVersionState || nameState;
 
                             // A flag that succeeded in an earlier pass stays true, because the
                             // flags are never reset between iterations.
-                            finalResult = (DateTime.UtcNow < timeoutStop) && !opResult && !cancellationTokenSource.IsCancellationRequested;
+                            keepWaiting = (DateTime.UtcNow < timeoutStop) && !opResult && !cancellationTokenSource.IsCancellationRequested;
                         }
-                        while (finalResult);
+                        while (keepWaiting);
 
                         if (opResult)
                         {
@@ -1290,7 +1290,7 @@ namespace RALROVO.ValvaFen.CmdTool
                     {
                         using (ActivityMessageContext activityMessageContext = outputWriter.WriteActivityMessage(SH.Format("Waiting for Timeout {0}s", loginParameters.Timeout)))
                         {
-                            bool finalResult = false;
+                            bool keepWaiting = false;
 
                             do
                             {
@@ -1300,9 +1300,9 @@ namespace RALROVO.ValvaFen.CmdTool
                                 int progress = Math.Min(100, (int) ((100 * (DateTime.UtcNow.Ticks - timeoutStart.Ticks)) / Math.Max(1, timeoutStop.Ticks - timeoutStart.Ticks)));
                                 activityMessageContext.SetProgress(progress);
 
-                                finalResult = (DateTime.UtcNow < timeoutStop) && !cancellationTokenSource.IsCancellationRequested;
+                                keepWaiting = (DateTime.UtcNow < timeoutStop) && !cancellationTokenSource.IsCancellationRequested;
                             }
-                            while (finalResult);
+                            while (keepWaiting);
 
                             activityMessageContext.SetResult(true, "OK", "FAILED");
                         }

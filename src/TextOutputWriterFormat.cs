@@ -128,9 +128,9 @@ namespace RALROVO.ValvaFen.CmdTool
                 }
                 WriteActivityResultMessage(message, activityMessageContext.Status);
                 // Devices print after the status line; a null list prints only the header.
-                if (activityMessageContext is DetectDevicesActivityMessageContext detectDevicesOptions)
+                if (activityMessageContext is DetectDevicesActivityMessageContext detectDevicesActivityMessageContext)
                 {
-                    PrintDetectedDevices(detectDevicesOptions.DetectedDevices);
+                    PrintDetectedDevices(detectDevicesActivityMessageContext.DetectedDevices);
                 }
             };
             return new DetectDevicesActivityMessageContext(tool, command, onProgressUpdated, onResult);
