@@ -169,7 +169,7 @@ namespace RALROVO.ValvaFen.CmdTool
                 if (cancellationToken.IsCancellationRequested) return false;
 
                 // Connect
-                result = client.Connect(new TcpConnectionParameters(connectionInfo.Host, (int)connectionInfo.Port, connectionInfo.SecureConnection));
+                result = client.Connect(new TcpConnectionParameters(connectionInfo.Host, connectionInfo.Port, connectionInfo.SecureConnection));
 
                 // Connected
                 updateProgress(40);
@@ -370,13 +370,13 @@ namespace RALROVO.ValvaFen.CmdTool
                         connectionInfo.Client.AcceptNewImageV2(connectionInfo.SscpAddress, false, false);
 
                         // Wait until controller reboot.
-                        if (Client_WaitForState(connectionInfo, EvaluatorState.Stopped, TimeSpan.FromSeconds(30), cancellationToken, progress => updateProgress((int)(80 + 10 * progress / 100))))
+                        if (Client_WaitForState(connectionInfo, EvaluatorState.Stopped, TimeSpan.FromSeconds(30), cancellationToken, progress => updateProgress(80 + 10 * progress / 100)))
                         {
                             acceptImageFailed = false;
 
                             connectionInfo.Client.StartPlcApplication(connectionInfo.SscpAddress, RunMode.Normal, true, true, true, true);
 
-                            acceptImageFailed = !Client_WaitForState(connectionInfo, EvaluatorState.RunningNormalTasks, TimeSpan.FromSeconds(30), cancellationToken, progress => updateProgress((int)(90 + 10 * progress / 100)));
+                            acceptImageFailed = !Client_WaitForState(connectionInfo, EvaluatorState.RunningNormalTasks, TimeSpan.FromSeconds(30), cancellationToken, progress => updateProgress(90 + 10 * progress / 100));
 
                             // Creates the boot project even when the wait for the running state
                             // failed.
@@ -467,7 +467,7 @@ namespace RALROVO.ValvaFen.CmdTool
                         if (acceptImageResult == true)
                         {
                             // Wait until controller reboot.
-                            acceptImageResult = Client_WaitForState(connectionInfo, EvaluatorState.Stopped, TimeSpan.FromSeconds(60), cancellationToken, progress => updateProgress((int)(45 + 5 * progress / 100)));
+                            acceptImageResult = Client_WaitForState(connectionInfo, EvaluatorState.Stopped, TimeSpan.FromSeconds(60), cancellationToken, progress => updateProgress(45 + 5 * progress / 100));
                         }
 
                         if (acceptImageResult == false)
@@ -485,7 +485,7 @@ namespace RALROVO.ValvaFen.CmdTool
                                     connectionInfo,
                                     KnownDirectoryId.OemParameters,
                                     cancellationToken,
-                                    progress => updateProgress((int)(50 + 5 * progress / 100))
+                                    progress => updateProgress(50 + 5 * progress / 100)
                                 );
                             }
                         }
@@ -513,7 +513,7 @@ namespace RALROVO.ValvaFen.CmdTool
                         if (acceptImageResult == true)
                         {
                             // Wait until controller reboot.
-                            acceptImageResult = Client_WaitForState(connectionInfo, EvaluatorState.RunningNormalTasks, TimeSpan.FromSeconds(60), cancellationToken, progress => updateProgress((int)(60 + 10 * progress / 100)));
+                            acceptImageResult = Client_WaitForState(connectionInfo, EvaluatorState.RunningNormalTasks, TimeSpan.FromSeconds(60), cancellationToken, progress => updateProgress(60 + 10 * progress / 100));
                         }
 
                         if (acceptImageResult == false)

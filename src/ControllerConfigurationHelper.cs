@@ -6,7 +6,7 @@ namespace RALROVO.ValvaFen.CmdTool
         {
             // Registers the "cloudAccess" command token so that the hardware configuration can be
             // parsed and written back with it.
-            controllerConfiguration.AddNewToken(WBXmlDocument.TokenKind.Cmd, (byte)10, (byte)5, "cloudAccess");
+            controllerConfiguration.AddNewToken(WBXmlDocument.TokenKind.Cmd, 10, 5, "cloudAccess");
         }
     }
 }

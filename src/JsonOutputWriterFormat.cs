@@ -101,11 +101,11 @@ namespace RALROVO.ValvaFen.CmdTool
         {
             Json.DetectedDevice jsonResult = new Json.DetectedDevice();
             jsonResult.IpAddress = SH.Format("{0}:{1}",
-                            ((((detectedDevice.PlcBasicInfo?.EndPoint as Drivers.SscpParser.PlcIPEndpoint)?.IPEndPoint as System.Net.IPEndPoint)?.Address)),
-                            (((detectedDevice.PlcBasicInfo?.EndPoint as Drivers.SscpParser.PlcIPEndpoint)?.IPEndPoint as System.Net.IPEndPoint)?.Port));
+                            ((detectedDevice.PlcBasicInfo?.EndPoint as Drivers.SscpParser.PlcIPEndpoint)?.IPEndPoint as System.Net.IPEndPoint)?.Address,
+                            ((detectedDevice.PlcBasicInfo?.EndPoint as Drivers.SscpParser.PlcIPEndpoint)?.IPEndPoint as System.Net.IPEndPoint)?.Port);
             jsonResult.SlaveAddress = detectedDevice.PlcBasicInfo?.SlaveAddress.ToString();
             // Serial is upper-case hex, zero-padded to 16 digits; 0x1A becomes "000000000000001A".
-            jsonResult.SerialNumber = (SH.Format("{0:X16}", detectedDevice.PlcBasicInfo?.SerialNumber));
+            jsonResult.SerialNumber = SH.Format("{0:X16}", detectedDevice.PlcBasicInfo?.SerialNumber);
             jsonResult.LicenseStatus = detectedDevice.PlcBasicInfo?.LicenseStatus.ToString();
             jsonResult.RuntimeVersion = detectedDevice.PlcBasicInfo?.RuntimeVersion.VersionString.ToString();
             jsonResult.Platform = detectedDevice.PlcBasicInfo?.PlatformString.ToString();

@@ -1210,7 +1210,7 @@ namespace RALROVO.ValvaFen.CmdTool
                     // With no condition given, the command just waits the full timeout and
                     // succeeds. Otherwise it polls until any one condition holds, since the
                     // results are OR-ed rather than AND-ed.
-                    if ((requiredState.HasValue || !string.IsNullOrWhiteSpace(requiredIpAddress) || licenseOk || !string.IsNullOrWhiteSpace(rtVersion) || !string.IsNullOrWhiteSpace(name)))
+                    if (requiredState.HasValue || !string.IsNullOrWhiteSpace(requiredIpAddress) || licenseOk || !string.IsNullOrWhiteSpace(rtVersion) || !string.IsNullOrWhiteSpace(name))
                     {
                         bool waitForStateResult = false;
                         bool waitForIpAddressResult = false;

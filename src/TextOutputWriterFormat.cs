@@ -182,8 +182,8 @@ namespace RALROVO.ValvaFen.CmdTool
             foreach (var detectedDevice in sortedDetectedDevices ?? new DetectedDevice[0])
             {
                 Console.Write(SH.Format("{0}:{1}",
-                    ((((detectedDevice.PlcBasicInfo?.EndPoint as PlcIPEndpoint)?.IPEndPoint as System.Net.IPEndPoint)?.Address)),
-                    (((detectedDevice.PlcBasicInfo?.EndPoint as PlcIPEndpoint)?.IPEndPoint as System.Net.IPEndPoint)?.Port)).PadRight(22));
+                    ((detectedDevice.PlcBasicInfo?.EndPoint as PlcIPEndpoint)?.IPEndPoint as System.Net.IPEndPoint)?.Address,
+                    ((detectedDevice.PlcBasicInfo?.EndPoint as PlcIPEndpoint)?.IPEndPoint as System.Net.IPEndPoint)?.Port).PadRight(22));
                 // When PlcBasicInfo is null the field is null, Console.Write prints nothing and
                 // the columns after it shift left.
                 Console.Write(detectedDevice.PlcBasicInfo?.SlaveAddress.ToString().PadRight(5));
