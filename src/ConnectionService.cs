@@ -806,12 +806,11 @@ namespace RALROVO.ValvaFen.CmdTool
                 // Write
                 try
                 {
-                    // The Connect result is overwritten two lines below, so only the SetBasicInfo
+                    // The Connect result is overwritten below, so only the SetBasicInfo
                     // outcome counts.
                     result = client.Connect(udpParams);
                     updateProgress(33);
 
-                    result = true;
                     result = client.SetBasicInfo(serialNumber, userName, password, hwConfiguration.GetBytes()) == ErrorCodes.OK;
 
                     if (result == true)

@@ -81,7 +81,7 @@ namespace RALROVO.ValvaFen.CmdTool
             command.AddOption(timeoutOption);
             command.AddOption(interfaceIpAddressesOption);
 
-            var parametersBinder = new LoginParametersBinder(
+            return new LoginParametersBinder(
                 hostOption,
                 portOption,
                 serialNumberOption,
@@ -93,7 +93,6 @@ namespace RALROVO.ValvaFen.CmdTool
                 timeoutOption,
                 interfaceIpAddressesOption
             );
-            return parametersBinder;
         }
     }
 }

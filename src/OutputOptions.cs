@@ -20,10 +20,9 @@ namespace RALROVO.ValvaFen.CmdTool
 
             command.AddOption(formatOption);
 
-            var parametersBinder = new OutputParametersBinder(
+            return new OutputParametersBinder(
                 formatOption
             );
-            return parametersBinder;
         }
     }
 }

@@ -90,8 +90,7 @@ namespace RALROVO.ValvaFen.CmdTool
             // -------------------------------------------------------------------------
             // Command line parsing
             // -------------------------------------------------------------------------
-            int returnValue = await rootCommand.InvokeAsync(args);
-            return returnValue;
+            return await rootCommand.InvokeAsync(args);
         }
 
         static void Initialize()
